@@ -102,7 +102,22 @@ namespace VelroTia.Models
         private string? pageTitle;
 
         [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(ThumbnailImage))]
         private byte[]? faviconData;
+
+        /// <summary>The preview column shows the favicon.</summary>
+        public byte[]? ThumbnailImage => FaviconData;
+
+        /// <summary>Reverse DNS name; empty when the address has none.</summary>
+        [ObservableProperty]
+        private string hostname = "";
+
+        [ObservableProperty]
+        private DateTime? lastScannedTime;
+
+        /// <summary>No probe measures a stream yet, so this stays empty.</summary>
+        [ObservableProperty]
+        private int? bitrateKbps;
 
         [ObservableProperty]
         private string? faviconUrl;

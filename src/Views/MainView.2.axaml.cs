@@ -11,11 +11,6 @@ namespace VelroTia.Views;
 
 public partial class MainView : UserControl
 {
-    public MainView()
-    {
-        InitializeComponent();
-    }
-
     private async void Thumb_CopyInfo(object? sender, RoutedEventArgs e)
     {
         // The preview button's Tag is bound to the whole row, so it carries the DiscoveredCamera.

@@ -30,22 +30,14 @@ namespace VelroTia.Views
         private const string MonospaceFonts = "Consolas,Monaco,monospace";
 
         // ==========================================
-        // Constructor
-        // ==========================================
-        public MainView()
-        {
-            InitializeComponent();
-        }
-
-        // ==========================================
         // Camera row template
         // ==========================================
-        private FuncDataTemplate<CameraDevice> CreateCameraRowTemplate()
+        private FuncDataTemplate<DiscoveredCamera> CreateCameraRowTemplate()
         {
             // The template ignores the item it is given and builds a fresh control tree for each
             // row. Every value comes through bindings against the row's data context, so the same
-            // builder serves every CameraDevice.
-            return new FuncDataTemplate<CameraDevice>((device, scope) => BuildCameraRow());
+            // builder serves every DiscoveredCamera.
+            return new FuncDataTemplate<DiscoveredCamera>((device, scope) => BuildCameraRow());
         }
 
         /// <summary>
@@ -140,7 +132,7 @@ namespace VelroTia.Views
             };
             // The badge colour comes from the numeric score, and the text shows the same value
             // with a percent sign, for example 85 becomes "85%".
-            scoreBorder.Bind(Border.BackgroundProperty, new Binding("ConfidenceScore") { Converter = GetConverter("ScoreToColorConverter") });
+            scoreBorder.Bind(Border.BackgroundProperty, new Binding("ConfidenceScore") { Converter = GetConverter("ScoreToColor") });
             Grid.SetColumn(scoreBorder, 2);
             grid.Children.Add(scoreBorder);
 
@@ -311,7 +303,7 @@ namespace VelroTia.Views
                 Cursor = new Cursor(StandardCursorType.Hand)
             };
             sslButton.Click += OnShowSslClick;
-            // An empty binding sets Tag to the whole CameraDevice for this row. The click handler
+            // An empty binding sets Tag to the whole DiscoveredCamera for this row. The click handler
             // reads the device from the button's Tag rather than from any selection.
             sslButton.Bind(Control.TagProperty, new Binding());
             // The certificate button only appears when certificate text exists, so its handler

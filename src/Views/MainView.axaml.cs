@@ -88,22 +88,12 @@ namespace VelroTia.Views
         }
 
 
-        private void OnSubnetChipClick(object sender, RoutedEventArgs e)
-        {
-            // The chip's Tag holds the CIDR text. Chips without a string Tag are ignored.
-            if (DataContext is MainViewModel vm && (sender as Button)?.Tag is string cidr)
-            {
-                vm.AppendSubnet(cidr);
-            }
-        }
-        
         private void OnCloseDetailsClick(object sender, RoutedEventArgs e)
         {
             if (DataContext is MainViewModel vm)
             {
-                // Once the selection is cleared, copying camera info does nothing until a camera
-                // is selected again.
-                vm.SelectedCamera = null;
+                // With no selection, IP Test checks every listed device again.
+                vm.SelectedDevice = null;
             }
         }
         
@@ -116,72 +106,5 @@ namespace VelroTia.Views
                 vm.OpenWebInterfaceCommand.Execute(cam);
             }
         }
-        
-        private async void OnShowSslClick(object sender, RoutedEventArgs e)
-        {
-            // We stashed the bundle path in the button's Tag from XAML
-            if ((sender as Button)?.Tag is not string path || path.Length == 0)
-                return;
-        
-            try
-            {
-                var sb = new System.Text.StringBuilder();
-                sb.AppendLine("Option 1: place chained.pem in the LocalApplicationFolder");
-                sb.AppendLine($"Option 2: place chained.pem in the One Drive folder");
-                sb.AppendLine("Option 3: edit headerStyles.htm");
-                sb.AppendLine("");
-                sb.AppendLine("The names of other files in the folder can be changed in headerStyles.htm");
-                await MessageBox.Show(sb.ToString());
-            }
-            catch (Exception ex)
-            {
-                // Log instead of crashing if something odd happens
-                System.Diagnostics.Debug.WriteLine("Failed to run instructions: " + ex);
-            }
-        }
-        
-        
-        private async void OnCopyCameraInfo(object sender, RoutedEventArgs e)
-        {
-            if (DataContext is not MainViewModel vm) 
-                return;
-        
-            var cam = vm.SelectedCamera;
-            // Clipboard access needs the hosting top level. Without one, nothing is copied.
-            var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
-            if (cam == null || clipboard == null)
-                return;
-        
-            // Only the first selected subnet is copied. If none is selected, the first suggestion
-            // is used, and then an empty string.
-            string subnet = vm.SelectedSubnets.FirstOrDefault() 
-                            ?? vm.NetworkAddressSuggestions.FirstOrDefault() 
-                            ?? "";
-        
-            var lines = new[]
-            {
-                $"Camera Name: {cam.Label}",
-                $"IP Address: {cam.IP}",
-                $"Model: {cam.Model}",
-                $"Protocol: {cam.Protocol}",
-                $"Subnet: {subnet}",
-                $"Discovery Time: {cam.Timestamp:yyyy-MM-dd HH:mm:ss}",
-                string.IsNullOrWhiteSpace(cam.Manufacturer) ? "" : $"Manufacturer: {cam.Manufacturer}"
-            }.Where(s => s.Length > 0);
-        
-            // Lines are joined with "\n" on every platform, not Environment.NewLine.
-            await clipboard.SetTextAsync(string.Join("\n", lines));
-        
-            // simple “Copied!” flash via text only (no Tag changes needed)
-            if (sender is Button btn)
-            {
-                // The original content is kept so it can be restored after the 1200 ms flash.
-                var old = btn.Content;
-                btn.Content = "Copied!";
-                await System.Threading.Tasks.Task.Delay(1200);
-                btn.Content = old;
-            }
-        }
-        
     }
 }

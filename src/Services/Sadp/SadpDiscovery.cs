@@ -354,7 +354,7 @@ public sealed class SadpDiscovery
         }
     }
 
-    private async Task CheckReachableAsync(SadpDevice d, CancellationToken cancellationToken)
+    public async Task CheckReachableAsync(SadpDevice d, CancellationToken cancellationToken)
     {
         if (!IPAddress.TryParse(d.IPv4, out var ip))
         {
