@@ -9,6 +9,8 @@ using VelroTia.Views;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(VelroTia.Tests.TestApp))]
+// The tests share one UI thread, one log and one theme; async tests would otherwise interleave.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace VelroTia.Tests;
 
@@ -25,6 +27,7 @@ internal static class Ui
     {
         var window = new MainWindow();
         window.Show();
+        window.UpdateLayout();
         Click(window.OwnedWindows.OfType<SplashWindow>().Single().FindControl<Button>("CloseButton")!);
         var view = (MainView)window.Content!;
         return (window, view, (MainViewModel)view.DataContext!);
