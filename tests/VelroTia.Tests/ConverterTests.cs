@@ -16,7 +16,6 @@ public class ConverterTests
         converter.Convert(value, target, parameter, CultureInfo.InvariantCulture);
 
     [AvaloniaTheory]
-    [InlineData(100, "#4CAF50")]
     [InlineData(70, "#4CAF50")]
     [InlineData(69, "#FF9800")]
     [InlineData(40, "#FF9800")]

@@ -121,7 +121,7 @@ public sealed class SadpMessage
 
         // Null only when both the root is unknown and no fields were read. A known root with no
         // fields is still returned.
-        return msg.Kind == KindUnknown && msg.Fields.Count == 0 ? null : msg;
+        return msg.Kind is not (KindProbeMatch or KindProbe) && msg.Fields.Count == 0 ? null : msg;
     }
 
     private static void EndElement(SadpMessage msg, List<string> path, Stack<StringBuilder> textStack, ref int depth)
