@@ -195,13 +195,19 @@ public partial class MainViewModel : ObservableObject
         }
         else
         {
-            row = new DiscoveredCamera();
-            Fill(row, device);
+            row = NewRow(device);
             Devices.Add(row);
             _log.LogInfo($"Found {device.IPv4} {device.Model} ({device.Mac}) on {device.Interface}", "SADP");
             _ = LookUpHostnameAsync(row);
         }
         ApplyFilters();
+    }
+
+    private static DiscoveredCamera NewRow(SadpDevice device)
+    {
+        var row = new DiscoveredCamera();
+        Fill(row, device);
+        return row;
     }
 
     private static void Fill(DiscoveredCamera row, SadpDevice device)
@@ -267,11 +273,7 @@ public partial class MainViewModel : ObservableObject
     {
         Devices.Clear();
         foreach (var device in _cache.Values)
-        {
-            var row = new DiscoveredCamera();
-            Fill(row, device);
-            Devices.Add(row);
-        }
+            Devices.Add(NewRow(device));
         ApplyFilters();
         _log.LogInfo($"Listed {Devices.Count} cached device(s)", LogSource);
     }
@@ -292,10 +294,10 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task IpTest()
     {
-        var rows = SelectedDevice != null ? new List<DiscoveredCamera> { SelectedDevice } : FilteredDevices.ToList();
-        await Task.WhenAll(rows.Where(c => c.Sadp != null)
-            .Select(c => _discovery.CheckReachableAsync(c.Sadp!, CancellationToken.None)));
-        foreach (var row in rows.Where(c => c.Sadp != null))
+        var rows = (SelectedDevice != null ? new[] { SelectedDevice } : FilteredDevices.ToArray())
+            .Where(c => c.Sadp != null).ToList();
+        await Task.WhenAll(rows.Select(c => _discovery.CheckReachableAsync(c.Sadp!, CancellationToken.None)));
+        foreach (var row in rows)
         {
             _log.LogInfo(row.Sadp!.Reachable == true
                 ? $"IP Test: {row.IpAddress} responds"
