@@ -19,7 +19,7 @@ public partial class MainViewModel : ObservableObject
 {
     private const string LogSource = "Scanner";
 
-    /// <summary>One discovery for the app's life; it keeps every device it has heard.</summary>
+    /// <summary>One discovery for the app's life.</summary>
     private readonly SadpDiscovery _discovery = new();
 
     private readonly LoggingService _log = LoggingService.Instance;
@@ -143,7 +143,6 @@ public partial class MainViewModel : ObservableObject
     {
         _scanCts = new CancellationTokenSource();
         IsRunning = true;
-        var started = DateTime.Now;
         Devices.Clear();
         NetworkCameraRadarViewModel.Devices.Clear();
         ApplyFilters();
@@ -152,13 +151,10 @@ public partial class MainViewModel : ObservableObject
         {
             var found = await _discovery.RunAsync(_scanCts.Token);
             _hasScanned = true;
-            // The discovery returns every device it has heard since the app started, evaluated
-            // for subnet and reachability. Those heard in this scan become or update its rows.
+            // The discovery returns the devices heard in this scan, evaluated for subnet and
+            // reachability; they become or update its rows.
             foreach (var device in found)
             {
-                _cache[device.Key()] = device;
-                if (device.LastSeen < started)
-                    continue;
                 Upsert(device);
                 if (device.StatusTooltip.Length > 0)
                     _log.LogWarning($"{device.IPv4} {device.Model}: {device.StatusTooltip.Replace("\n", "; ")}", "SADP");

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -8,6 +9,7 @@ using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using VelroTia.Models;
 using VelroTia.Services;
+using VelroTia.Services.Sadp;
 using VelroTia.ViewModels;
 using VelroTia.Views;
 using Xunit;
@@ -103,6 +105,24 @@ public class LabScanTests : IClassFixture<LabDevices>
         Assert.False(vm.IsRunning);
         Assert.True(view.FindControl<Button>("StartButton")!.IsEnabled);
         Assert.False(view.FindControl<Button>("StopButton")!.IsEnabled);
+    }
+
+    [Fact]
+    public async Task A_second_run_returns_and_reports_as_new_only_the_devices_that_answer_it()
+    {
+        LabDevices.AssertInsideLab();
+        var discovery = new SadpDiscovery();
+        using var gone = new CancellationTokenSource();
+        _ = SadpDeviceStandIn.Program.RunAsync(new[] { "--ip", "10.77.0.9", "--mac", "AA-BB-CC-00-00-09" }, gone.Token);
+        Assert.Contains(await discovery.RunAsync(CancellationToken.None), d => d.IPv4 == "10.77.0.9");
+        gone.Cancel();
+        var reportedNew = new ConcurrentBag<string>();
+        discovery.DeviceSeen += (device, isNew) => { if (isNew) reportedNew.Add(device.IPv4); };
+
+        var found = await discovery.RunAsync(CancellationToken.None);
+
+        Assert.Equal(new[] { "10.77.0.2", "198.51.100.20" }, found.Select(d => d.IPv4).Order());
+        Assert.Equal(new[] { "10.77.0.2", "198.51.100.20" }, reportedNew.Order());
     }
 
     [AvaloniaFact]

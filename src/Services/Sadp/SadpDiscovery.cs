@@ -30,8 +30,8 @@ public sealed class SadpDiscovery
     private List<SadpInterface> _interfaces = new();
 
     /// <summary>
-    /// The flag is true the first time a key is seen. Handlers get a clone and run on whichever
-    /// read loop received the reply.
+    /// The flag is true the first time a key is seen in a run. Handlers get a clone and run on
+    /// whichever read loop received the reply.
     /// </summary>
     public event Action<SadpDevice, bool>? DeviceSeen;
     public event Action<string>? Status;
@@ -80,6 +80,9 @@ public sealed class SadpDiscovery
     {
         // Re-read on every run, so Interfaces reflects the latest run.
         _interfaces = UsableInterfaces();
+        // Each run starts empty, so it returns, and reports as new, only the devices that answer it.
+        lock (_lock)
+            _devices.Clear();
         if (_interfaces.Count == 0)
         {
             Status?.Invoke("SADP: no usable IPv4 interface");
