@@ -141,9 +141,10 @@ public sealed class SadpDiscovery
             var senders = new List<(SadpInterface Iface, UdpClient Client)>();
             foreach (var iface in _interfaces)
             {
+                UdpClient? sender = null;
                 try
                 {
-                    var sender = new UdpClient(AddressFamily.InterNetwork);
+                    sender = new UdpClient(AddressFamily.InterNetwork);
                     // Binding to the interface address sends the probes out of that adapter.
                     // Unicast replies come back to the ephemeral port, hence the read loop on this
                     // socket too.
@@ -160,6 +161,8 @@ public sealed class SadpDiscovery
                 }
                 catch (SocketException ex)
                 {
+                    // Not yet in sockets, so it is closed here.
+                    sender?.Dispose();
                     Status?.Invoke($"SADP: interface {iface.Name} unusable ({ex.SocketErrorCode})");
                 }
             }
