@@ -784,13 +784,13 @@ namespace VelroTia.Views
             }
         }
 
-        private void OnStartScanClick(object? sender, RoutedEventArgs e)
+        private async void OnStartScanClick(object? sender, RoutedEventArgs e)
         {
             // The command runs only if CanExecute allows it. Otherwise the buttons keep their
             // current state, so the UI never claims a scan started when it did not.
             if (DataContext is MainViewModel viewModel && viewModel.StartScanCommand.CanExecute(null))
             {
-                viewModel.StartScanCommand.Execute(null);
+                var scan = viewModel.StartScanCommand.ExecuteAsync(null);
 
                 // Update UI
                 var startButton = this.FindControl<Button>("StartButton");
@@ -800,13 +800,19 @@ namespace VelroTia.Views
                 if (startButton != null) startButton.IsEnabled = false;
                 if (stopButton != null) stopButton.IsEnabled = true;
                 if (scanProgress != null) scanProgress.IsVisible = true;
+
+                // A scan that ends by itself, without Stop, resets the buttons here.
+                await scan;
+                if (startButton != null) startButton.IsEnabled = true;
+                if (stopButton != null) stopButton.IsEnabled = false;
+                if (scanProgress != null) scanProgress.IsVisible = false;
             }
         }
 
         private void OnStopScanClick(object? sender, RoutedEventArgs e)
         {
             // This mirrors the start handler: the UI switches back only when StopScanCommand
-            // accepted the call. A scan that ends by itself does not pass through here.
+            // accepted the call. A scan that ends by itself is reset by the start handler.
             if (DataContext is MainViewModel viewModel && viewModel.StopScanCommand.CanExecute(null))
             {
                 viewModel.StopScanCommand.Execute(null);
