@@ -7,7 +7,7 @@ using Avalonia.Threading;
 
 namespace VelroTia.Views;
 
-public partial class SplashWindow : Window
+public partial class SplashWindow2 : Window
 {
     private readonly DispatcherTimer _countdownTimer;
     private readonly DispatcherTimer _scrollTimer;
@@ -15,7 +15,7 @@ public partial class SplashWindow : Window
     private bool _isClosing;
     private double _scrollPosition;
 
-    public SplashWindow()
+    public SplashWindow2()
     {
         InitializeComponent();
         
