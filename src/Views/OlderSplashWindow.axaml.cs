@@ -7,7 +7,7 @@ using Avalonia.Threading;
 
 namespace VelroTia.Views;
 
-public partial class SplashWindow2 : Window
+public partial class OlderSplashWindow : Window
 {
     private readonly DispatcherTimer _countdownTimer;
     private readonly DispatcherTimer _scrollTimer;
@@ -15,7 +15,7 @@ public partial class SplashWindow2 : Window
     private bool _isClosing;
     private double _scrollPosition;
 
-    public SplashWindow2()
+    public OlderSplashWindow()
     {
         InitializeComponent();
         
