@@ -44,8 +44,7 @@ namespace VelroTia.Views
 
         private async void OnCopyCameraInfo(object? sender, RoutedEventArgs e)
         {
-            var button = sender as Button;
-            var camera = button?.Tag as DiscoveredCamera;
+            var camera = (sender as Button)?.Tag as DiscoveredCamera;
             if (camera != null)
             {
                 var info = $"IP: {camera.IpAddress}\n" +
